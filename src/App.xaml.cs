@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LoxoneC4AutoConfig
+{
+    public partial class App : Application
+    {
+    }
+}
