@@ -124,7 +124,7 @@ namespace LoxoneC4AutoConfig
                     // If serial number is used or miniserver uses DNS service
                     if (bUsesSrn)
                     {
-                        MakeLoxoneCommunicator(strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com", strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, true, outPath);
+                        await MakeLoxoneCommunicator(strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com", strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, true, outPath);
 
                         // Set authoriuzation (pribably not necesarry because there should not be authentication required)
                         byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);
@@ -139,7 +139,7 @@ namespace LoxoneC4AutoConfig
                         {
                             if(JObject.Parse(await client.GetStringAsync("http://dns.loxonecloud.com/?getip&snr=" + strSrnClean + "&json=true"))["Code"].ToString() == "200")
                             {
-                                MakeLoxoneCommunicator(strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com", strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, true, outPath);
+                                await MakeLoxoneCommunicator(strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com", strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, true, outPath);
 
                                 // Set authoriuzation (pribably not necesarry because there should not be authentication required)
                                 byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);
@@ -151,7 +151,7 @@ namespace LoxoneC4AutoConfig
                         catch
                         {
                             // Everything else
-                            MakeLoxoneCommunicator(strIpDomain, strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, false, outPath);
+                            await MakeLoxoneCommunicator(strIpDomain, strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, false, outPath);
 
                             HttpClient clientCert = new HttpClient(new HttpClientHandler
                             {
@@ -203,13 +203,16 @@ namespace LoxoneC4AutoConfig
                             }
                         }
                     }
-                    Directory.Delete(Path.GetFullPath(outPath + "/LoxoneLightDriver"), true);
-                    Directory.Delete(Path.GetFullPath(outPath + "/LoxoneIRCDriver"), true);
                 }
                 catch (Exception ex)
                 {
                     Info += ex.ToString() + "\n";
                     return;
+                }
+                finally
+                {
+                    Directory.Delete(Path.GetFullPath(outPath + "/LoxoneLightDriver"), true);
+                    Directory.Delete(Path.GetFullPath(outPath + "/LoxoneIRCDriver"), true);
                 }
             }
             catch (Exception e)
@@ -218,7 +221,7 @@ namespace LoxoneC4AutoConfig
             }
         }
 
-        private static async void MakeLoxoneCommunicator(string strIpDomain, string strPortTLS, string strPort, string strUser, string strPassword, string strSrnClean, string strIpDomainClean, bool usesLoxoneDns, string outPath)
+        private static async Task MakeLoxoneCommunicator(string strIpDomain, string strPortTLS, string strPort, string strUser, string strPassword, string strSrnClean, string strIpDomainClean, bool usesLoxoneDns, string outPath)
         {
             JObject objPublicKeyResponseJson = new();
 
