@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -52,8 +53,8 @@ namespace LoxoneC4AutoConfig
                 bool bUsesIp = false;
                 bool bUsesDomain = false;
                 bool bUsesSrn = false;
-                int intIpDomainSrnCheck;
-                if (int.TryParse(strIpDomain.Replace(".", ""), out intIpDomainSrnCheck))
+                long intIpDomainSrnCheck;
+                if (long.TryParse(strIpDomain.Replace(".", ""), out intIpDomainSrnCheck))
                 {
                     bUsesIp = true;
                 }
@@ -76,7 +77,7 @@ namespace LoxoneC4AutoConfig
                 try
                 {
                     HttpClientHandler httpsCallBack = new HttpClientHandler();
-                    HttpClient client = new HttpClient(httpsCallBack);
+                    using HttpClient client = new HttpClient(httpsCallBack);
 
                     string strSrnClean = "";
                     string strLoxAPP3Path = "";
@@ -147,19 +148,24 @@ namespace LoxoneC4AutoConfig
 
                                 strLoxAPP3Path = await client.GetStringAsync("https://" + strUser + ":" + strPassword + "@" + strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com:" + strPortTLS + "/data/LoxAPP3.json");
                             }
+                            else
+                            {
+                                // Not registered with the DNS service: connect directly
+                                throw new HttpRequestException("Miniserver is not registered with the DNS service");
+                            }
                         }
                         catch
                         {
                             // Everything else
                             await MakeLoxoneCommunicator(strIpDomain, strPortTLS, strPort, strUser, strPassword, strSrnClean, strIpDomainClean, false, outPath);
 
-                            HttpClient clientCert = new HttpClient(new HttpClientHandler
+                            using HttpClient clientCert = new HttpClient(new HttpClientHandler
                             {
                                 ClientCertificateOptions = ClientCertificateOption.Manual,
                                 ServerCertificateCustomValidationCallback =
                                 (httpRequestMessage, cert, cetChain, policyErrors) =>
                                 {
-                                    return true;
+                                    return policyErrors == SslPolicyErrors.None;
                                 }
                             });
 
@@ -231,14 +237,14 @@ namespace LoxoneC4AutoConfig
                 HttpClientHandler certHandler = new HttpClientHandler();
                 if (!usesLoxoneDns)
                 {
-                    // Direct connections reach the miniserver with its own device certificate
+                    // Direct connections reach the miniserver with its own device certificate, which must be valid for the address
                     certHandler.ServerCertificateCustomValidationCallback =
                     (sender, cert, chain, sslPolicyErrors) =>
                     {
-                        return true;
+                        return sslPolicyErrors == SslPolicyErrors.None;
                     };
                 }
-                HttpClient clientCert = new HttpClient(certHandler);
+                using HttpClient clientCert = new HttpClient(certHandler);
 
                 // Set authoriuzation (pribably not necesarry because there should not be authentication required)
                 byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);

@@ -24,7 +24,7 @@ namespace LoxoneC4AutoConfig
             }
             else
             {
-                tbOutpath.Text = outPath + ".\\Drivers";
+                tbOutpath.Text = outPath + "\\Drivers";
             }
         }
         private void btnCreateDrivers_Click(object sender, RoutedEventArgs e)

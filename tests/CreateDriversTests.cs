@@ -89,6 +89,16 @@ namespace LoxoneC4AutoConfig.Tests
         }
 
         [Fact]
+        public async Task IpAddressUnknownToCloudDnsConnectsDirectly()
+        {
+            // the cloud DNS of another Miniserver answers this serial with a code other than 200
+            await using Miniserver other = await Miniserver.StartAsync("50:4F:94:10:B8:4B", "admin", "secret", "LoxAPP3.json");
+            await other.StartCloudDnsAsync();
+            Assert.Equal("", Create(strIpDomain: "127.0.0.1"));
+            AssertDrivers("127.0.0.1", miniserver.HttpsPort);
+        }
+
+        [Fact]
         public void WrongPasswordIsReportedAndTheNextTryWorks()
         {
             Assert.Contains("401", Create("wrong", strIpDomain: "127.0.0.1"));
