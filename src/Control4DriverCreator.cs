@@ -76,11 +76,11 @@ namespace LoxoneC4AutoConfig
 
                 try
                 {
-                    HttpClientHandler httpsCallBack = new HttpClientHandler();
-                    using HttpClient client = new HttpClient(httpsCallBack);
+                    HttpClientHandler httpHandler = new HttpClientHandler();
+                    using HttpClient client = new HttpClient(httpHandler);
 
                     string strSrnClean = "";
-                    string strLoxAPP3Path = "";
+                    string strLoxAPP3 = "";
 
                     // If user provided IP or domain, check locally if optional DNS service is provided
                     if (bUsesIp | bUsesDomain)
@@ -131,7 +131,7 @@ namespace LoxoneC4AutoConfig
                         byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
-                        strLoxAPP3Path = await client.GetStringAsync("https://" + strUser + ":" + strPassword + "@" + strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com:" + strPortTLS + "/data/LoxAPP3.json");
+                        strLoxAPP3 = await client.GetStringAsync("https://" + strUser + ":" + strPassword + "@" + strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com:" + strPortTLS + "/data/LoxAPP3.json");
                     }
                     // If user is using IP or domain check locally if miniserver uses DNS service
                     else if (bUsesIp | bUsesDomain)
@@ -146,7 +146,7 @@ namespace LoxoneC4AutoConfig
                                 byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);
                                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
-                                strLoxAPP3Path = await client.GetStringAsync("https://" + strUser + ":" + strPassword + "@" + strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com:" + strPortTLS + "/data/LoxAPP3.json");
+                                strLoxAPP3 = await client.GetStringAsync("https://" + strUser + ":" + strPassword + "@" + strIpDomainClean + "." + strSrnClean + ".dyndns.loxonecloud.com:" + strPortTLS + "/data/LoxAPP3.json");
                             }
                             else
                             {
@@ -163,7 +163,7 @@ namespace LoxoneC4AutoConfig
                             {
                                 ClientCertificateOptions = ClientCertificateOption.Manual,
                                 ServerCertificateCustomValidationCallback =
-                                (httpRequestMessage, cert, cetChain, policyErrors) =>
+                                (httpRequestMessage, cert, certChain, policyErrors) =>
                                 {
                                     return policyErrors == SslPolicyErrors.None;
                                 }
@@ -173,11 +173,11 @@ namespace LoxoneC4AutoConfig
                             byte[] authenticationBytes = Encoding.ASCII.GetBytes(strUser + ":" + strPassword);
                             clientCert.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
-                            strLoxAPP3Path = await clientCert.GetStringAsync("https://" + strIpDomain + ":" + strPortTLS + "/data/LoxAPP3.json");
+                            strLoxAPP3 = await clientCert.GetStringAsync("https://" + strIpDomain + ":" + strPortTLS + "/data/LoxAPP3.json");
                         }
                     }
 
-                    objLoxApp3 = JObject.Parse(strLoxAPP3Path);
+                    objLoxApp3 = JObject.Parse(strLoxAPP3);
                 }
                 catch (Exception ex)
                 {
@@ -269,14 +269,14 @@ namespace LoxoneC4AutoConfig
 
             try
             {
-                string htmlPublicKey = objPublicKeyResponseJson["LL"]["value"].ToString();
-                htmlPublicKey = htmlPublicKey.Replace("-----BEGIN CERTIFICATE-----", "");
-                htmlPublicKey = htmlPublicKey.Replace("-----END CERTIFICATE-----", "");
-                htmlPublicKey = htmlPublicKey.Replace(Environment.NewLine, "");
+                string strPublicKey = objPublicKeyResponseJson["LL"]["value"].ToString();
+                strPublicKey = strPublicKey.Replace("-----BEGIN CERTIFICATE-----", "");
+                strPublicKey = strPublicKey.Replace("-----END CERTIFICATE-----", "");
+                strPublicKey = strPublicKey.Replace(Environment.NewLine, "");
 
                 string strSessionKey = CreateSessionKey();
 
-                string strEncryptedSessionKey = EncryptSessionKey(strSessionKey, htmlPublicKey);
+                string strEncryptedSessionKey = EncryptSessionKey(strSessionKey, strPublicKey);
 
                 CreateLoxoneCommunicator(strIpDomain, strPortTLS, strUser, strPassword, strSessionKey, strEncryptedSessionKey, outPath);
             }
