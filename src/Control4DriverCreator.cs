@@ -53,8 +53,7 @@ namespace LoxoneC4AutoConfig
                 bool bUsesIp = false;
                 bool bUsesDomain = false;
                 bool bUsesSrn = false;
-                long intIpDomainSrnCheck;
-                if (long.TryParse(strIpDomain.Replace(".", ""), out intIpDomainSrnCheck))
+                if (long.TryParse(strIpDomain.Replace(".", ""), out _))
                 {
                     bUsesIp = true;
                 }
@@ -197,7 +196,7 @@ namespace LoxoneC4AutoConfig
                         // Get properties
                         foreach (JProperty eachControl in jsonControl.Properties())
                         {
-                            string strUuid = eachControl.Name.ToString();
+                            string strUuid = eachControl.Name;
                             if (objLoxApp3["controls"][strUuid]["type"].ToString() == "LightControllerV2")
                             {
                                 // Handle light controller v2
@@ -339,7 +338,7 @@ namespace LoxoneC4AutoConfig
         {
             string strUuidActiveMood = jsonApiResponse["controls"][strUuid]["states"]["activeMoods"].ToString();
             string strUuidMoodList = jsonApiResponse["controls"][strUuid]["states"]["moodList"].ToString();
-            string strNameRoom = jsonApiResponse["rooms"][jsonApiResponse["controls"][eachControl.Name.ToString()]["room"].ToString()]["name"].ToString();
+            string strNameRoom = jsonApiResponse["rooms"][jsonApiResponse["controls"][eachControl.Name]["room"].ToString()]["name"].ToString();
             string strNameLight = jsonApiResponse["controls"][strUuid]["name"].ToString();
 
             string strDriverPath = "LoxoneLightDriver_" + strNameLight + "_" + strNameRoom + "_" + strUuid + ".c4z";
@@ -386,7 +385,7 @@ namespace LoxoneC4AutoConfig
             string strUuidTempActual = jsonApiResponse["controls"][strUuid]["states"]["tempActual"].ToString();
             string strUuidTempTarget = jsonApiResponse["controls"][strUuid]["states"]["tempTarget"].ToString();
             string strUuidComfortTemperature = jsonApiResponse["controls"][strUuid]["states"]["comfortTemperature"].ToString();
-            string strNameRoom = jsonApiResponse["rooms"][jsonApiResponse["controls"][eachControl.Name.ToString()]["room"].ToString()]["name"].ToString();
+            string strNameRoom = jsonApiResponse["rooms"][jsonApiResponse["controls"][eachControl.Name]["room"].ToString()]["name"].ToString();
             string strNameIRC = jsonApiResponse["controls"][strUuid]["name"].ToString().Replace(" ", "");
 
             string strDriverPath = "LoxoneIRCDriver_" + strNameIRC + "_" + strNameRoom + "_" + strUuid + ".c4z";
@@ -483,7 +482,7 @@ namespace LoxoneC4AutoConfig
             try
             {
                 string invalidFileNameChars = "();:][}{=?`*'#+´ß!§$%&/=*':;";
-                foreach (char c in invalidFileNameChars.ToCharArray())
+                foreach (char c in invalidFileNameChars)
                 {
                     fileName = fileName.Replace(c.ToString(), "");
                 }

@@ -40,8 +40,7 @@ namespace LoxoneC4AutoConfig
             // If ip/domain
             else
             {
-                int intCheckForIp;
-                if (int.TryParse(tbIpDomainSrn.Text.Replace(".", ""), out intCheckForIp))
+                if (int.TryParse(tbIpDomainSrn.Text.Replace(".", ""), out _))
                 {
                     strInfo = Control4DriverCreator.CreateC4Drivers(tbPortTls.Text, tbPort.Text, tbUser.Text, pbPassword.Password, strIpDomain: tbIpDomainSrn.Text, outPath: tbOutpath.Text);
                 }
@@ -80,8 +79,7 @@ namespace LoxoneC4AutoConfig
                 // If ip/domain
                 else
                 {
-                    int intCheckForIp;
-                    if (int.TryParse(tbIpDomainSrn.Text.Replace(".", ""), out intCheckForIp))
+                    if (int.TryParse(tbIpDomainSrn.Text.Replace(".", ""), out _))
                     {
                         strInfo = Control4DriverCreator.CreateC4Drivers(tbPortTls.Text, tbPort.Text, tbUser.Text, pbPassword.Password, strIpDomain: tbIpDomainSrn.Text, outPath: tbOutpath.Text);
                     }
